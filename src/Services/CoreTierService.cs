@@ -11,6 +11,7 @@ public sealed class CoreTierService
 {
     public static readonly TimeSpan RevalidateAfter = TimeSpan.FromHours(24);
     public static readonly TimeSpan OfflineGraceWindow = TimeSpan.FromDays(7);
+    public const int FreeTierSessionLimit = 10;
 
     readonly ILicenseStore _store;
     readonly ILemonSqueezyLicenseClient _client;
@@ -42,6 +43,9 @@ public sealed class CoreTierService
     }
 
     public bool IsFree => !IsPaid;
+
+    // The Core tier shows only the newest sessions of the day; Pro shows them all.
+    public int? FreeSessionLimit => IsPaid ? null : FreeTierSessionLimit;
 
     public DateTime? LastValidatedUtc => _cached?.LastValidatedUtc;
 

@@ -116,9 +116,7 @@ public abstract partial class MainViewModelBase<TSessionItem>
             Sessions.Clear();
             foreach (TimelineSession s in sessions)
             {
-                // The double cast compiles for any TSessionItem and only succeeds at run time when
-                // TSessionItem is SessionItemViewModel or a type it derives from.
-                Sessions.Add((TSessionItem)(object)new SessionItemViewModel(s));
+                Sessions.Add(CreateSessionItem(s));
             }
 
             // These properties depend on the date and the session list, which change outside their
@@ -174,7 +172,7 @@ public abstract partial class MainViewModelBase<TSessionItem>
     {
         if (CanDownloadInBackground())
         {
-            _ = CheckForUpdatesAsync(userInitiated: false);
+            _ = RunCheckUpdatesAsync(userInitiated: false);
         }
     }
 
@@ -224,64 +222,22 @@ public abstract partial class MainViewModelBase<TSessionItem>
         await RefreshTimelineAsync();
     }
 
-    private async Task ExportCsvAsync()
-    {
-        if (!Tier.IsPaid)
-        {
-            return;
-        }
-
-        DateTime from = _viewDate.Date, until = _viewDate.Date.AddDays(1);
-        String depth = Tier.IsPaid ? CsvExportService.FullPathDepth : Tier.FreePathDepth;
-        IReadOnlyList<string> excludes = await Storage.GetExportExcludeProcessNamesAsync();
-        String? path = await CsvExportService.ShowSaveDialogAndExport(from, until, depth, excludes);
-        if (path != null)
-        {
-            ExportMessage = $"Exported to {Path.GetFileName(path)}";
-        }
-    }
-
-    private async Task ActivateLicenseAsync()
-    {
-        ActivationDialogResult? result = await PlatformActivationDialog();
-        if (result is not { Success: true })
-        {
-            return;
-        }
-
-        // After activation the view returns to today and reloads so tier-gated values pick up the
-        // new tier.
-        _viewDate = DateTime.Today;
-        await RefreshTimelineAsync();
-        Notify(nameof(IsPaid), nameof(ShowUpgradeBanner),
-               nameof(LicenseStatusText));
-    }
-
-    private async Task EnsureValidatedAsync()
+    private async Task OnTierValidated(ValidationResult result)
     {
         // A null outcome means validation succeeded; any other text is shown to the user instead
         // of reloading.
-        string? outcome = await Tier.ValidateAsync();
+        string? outcome = result is ValidationResult.Invalid or ValidationResult.OfflineExpired ? L.LicenseNotValidated : null;
         if (outcome is null)
         {
             await RefreshTimelineAsync();
         }
         else
         {
-            ExportMessage = outcome;
+            StatusText = outcome;
         }
         // Tier-dependent properties are refreshed whatever the outcome.
         Notify(nameof(IsPaid), nameof(ShowUpgradeBanner),
                nameof(LicenseStatusText));
-    }
-
-    private async Task ConfigureCategoriesAsync()
-    {
-        bool changed = await PlatformConfigureCategories();
-        if (changed)
-        {
-            await RefreshTimelineAsync();
-        }
     }
 
     // ---------- Shared formatting ----------
@@ -293,7 +249,7 @@ public abstract partial class MainViewModelBase<TSessionItem>
 
         _totalTracked   = TimeSpan.FromSeconds(cached.Sum(s => s.DurationSeconds));
         _uncategorizedTime = TimeSpan.FromSeconds(
-            cached.Where(s => s.Category is null).Sum(s => s.DurationSeconds));
+            cached.Where(s => s.EffectiveCategory == AppCategory.Uncategorized).Sum(s => s.DurationSeconds));
         // Categorized time is derived rather than summed separately, so the two parts always add
         // up to the total. Example: 3600 s total with 900 s uncategorized gives 2700 s
         // categorized.
@@ -343,7 +299,7 @@ public abstract partial class MainViewModelBase<TSessionItem>
             case InstallerLaunchOutcome.AlreadyAttempted:
                 return true;
             // A missing installer clears the stored path and hash so later runs do not retry it.
-            case InstallerLaunchOutcome.MissingInstaller:
+            case InstallerLaunchOutcome.PathDoesNotExist:
                 _installerLaunchAttempted = true;
                 Storage.SetPendingUpdateInstallerPath(null);
                 Storage.SetPendingUpdateInstallerSha256(null);
@@ -360,72 +316,6 @@ public abstract partial class MainViewModelBase<TSessionItem>
         }
     }
 
-    private async Task CheckForUpdatesAsync(bool userInitiated)
-    {
-        try
-        {
-            UpdateCheckResult result = await Updates.CheckAsync();
-            UpdateCoordinator.ApplyCheckResult(result, userInitiated);
-            if (result.Availability != UpdateAvailability.None
-                && !string.IsNullOrWhiteSpace(result.Response.DownloadUrl))
-            {
-                // Resets progress to zero against the advertised size before any download starts.
-                UpdateCoordinator.SetDownloadedBytes(0, result.Response.SizeBytes);
-            }
-
-            // Automatic downloads need the server to allow auto-install and background download to
-            // be permitted.
-            if (result.Availability != UpdateAvailability.None
-                && result.Response.AutoInstall
-                && CanDownloadInBackground())
-            {
-                await DownloadLatestUpdateAsync();
-            }
-        }
-        catch (UpdateCheckException ex)
-        {
-            _ = Updates.ReportErrorIfNeeded(ex, userInitiated);
-            if (userInitiated)
-            {
-                UpdateCoordinator.SetUpdateError();
-            }
-        }
-        catch (Exception ex)
-        {
-            // Unexpected failures are wrapped as check failures so they share the reporting path.
-            var wrapped = new UpdateCheckException(
-                UpdateCheckErrorKind.CheckFailed, ex.Message, ex);
-            _ = Updates.ReportErrorIfNeeded(wrapped, userInitiated);
-            if (userInitiated)
-            {
-                UpdateCoordinator.SetUpdateError();
-            }
-        }
-    }
-
-    private async Task DownloadLatestUpdateAsync()
-    {
-        try
-        {
-            string path = await Updates.DownloadAvailableUpdateAsync(
-                UpdateCoordinator.LastUpdateResult);
-
-            UpdateCoordinator.ApplyDownloaded(path);
-        }
-        catch (UpdateCheckException ex)
-        {
-            _ = Updates.ReportErrorIfNeeded(ex);
-            UpdateCoordinator.SetUpdateError();
-        }
-        catch (Exception ex)
-        {
-            var wrapped = new UpdateCheckException(
-                UpdateCheckErrorKind.DownloadFailed, ex.Message, ex);
-            _ = Updates.ReportErrorIfNeeded(wrapped);
-            UpdateCoordinator.SetUpdateError();
-        }
-    }
-
     private void OnUpdateStateChanged(UpdateFlowState state)
     {
         UpdateFlowState = state;
@@ -435,6 +325,6 @@ public abstract partial class MainViewModelBase<TSessionItem>
     {
         // Progress arrives off the UI thread, so the update is posted to the dispatcher.
         _uiDispatcher.Post(
-            () => UpdateCoordinator.SetDownloadedBytes(bytesDownloaded, totalBytes));
+            () => Notify(nameof(DownloadProgressPercent), nameof(HasDeterminateDownloadProgress), nameof(DownloadProgressText)));
     }
 }

@@ -96,7 +96,7 @@ namespace QualeNia.Core.ViewModels
         /// Applies one update-check result: persist changed state, refresh bindings and commands,
         /// then show notices and exit last.
         /// </summary>
-        private async Task ApplyUpdateCoordinatorActionAsync(UpdateCoordinatorAction action)
+        private async Task ApplyUpdateActionAsync(UpdateCoordinatorAction action)
         {
             if (action.LastCheckChanged)
             {
@@ -105,7 +105,7 @@ namespace QualeNia.Core.ViewModels
                 // timestamp.
                 if (lastUpdateCheckUtc.HasValue)
                     Storage.SetLastUpdateCheckUtc(lastUpdateCheckUtc.Value);
-                Notify(nameof(LastUpdateCheckText));
+                Notify(nameof(LastCheckedText));
             }
 
             if (action.PendingInstallerChanged)

@@ -37,6 +37,8 @@ public abstract partial class MainViewModelBase<TSessionItem> : BaseViewModel, I
 
     public ObservableCollection<TSessionItem> Sessions { get; } = new();
 
+    private static readonly TimeSpan UpdateCheckInterval = TimeSpan.FromHours(6);
+
     private int _eventsSinceRefresh;
     /// <summary>
     /// A refresh is triggered after this many captured events, between the 60-second timer
@@ -90,7 +92,7 @@ public abstract partial class MainViewModelBase<TSessionItem> : BaseViewModel, I
         _uiDispatcher = uiDispatcher;
         Storage = new CoreStorageService();
         var licenseStore = licenseStoreFactory(Storage);
-        Tier = new CoreTierService(licenseStore, LemonSqueezyLicenseClient.Default);
+        Tier = new CoreTierService(licenseStore, LemonSqueezyLicenseClient.Default, Environment.MachineName);
 
         // Category rules are loaded before capture starts, so the first coalesced events are
         // classified with the stored domain and process rules.
@@ -105,29 +107,29 @@ public abstract partial class MainViewModelBase<TSessionItem> : BaseViewModel, I
 
         Capture = new CoreCaptureService(
             saveEvent: Storage.SaveEventAsync,
-            onEventCoalesced: HandleCapturedEvent,
+            onEventCoalesced: OnEventCaptured,
             onError: ex => Errors.NonFatal(ex, "capture"),
             foreground: foregroundProvider,
             browser: browserInspector,
             diagnostics: new DiagnosticsCaptureAdapter());
-        // Capture begins inside the constructor, so events can arrive through HandleCapturedEvent
+        // Capture begins inside the constructor, so events can arrive through OnEventCaptured
         // before a derived class finishes constructing.
         Capture.Start();
 
         // Moving to another day is a paid-tier feature; free users can only return to today.
-        PreviousDayCommand = new RelayCommand(() => { ViewDate = ViewDate.AddDays(-1); return Task.CompletedTask; }, () => Tier.IsPaid);
-        NextDayCommand = new RelayCommand(() => { ViewDate = ViewDate.AddDays(1); return Task.CompletedTask; }, () => Tier.IsPaid);
+        PreviousDayCommand = new RelayCommand(() => ChangeDay(-1), () => Tier.IsPaid);
+        NextDayCommand = new RelayCommand(() => ChangeDay(1), () => Tier.IsPaid);
         ExportCsvCommand = new RelayCommand(ExportCsvAsync, () => Tier.IsPaid);
-        ManageCategoriesCommand = new RelayCommand(ManageCategoriesAsync);
+        ManageCategoriesCommand = new RelayCommand(RunRefreshWithCategoryPromptAsync);
         DiagnosticsCommand = new RelayCommand(OpenDiagnosticsAsync);
-        GoTodayCommand = new RelayCommand(() => { ViewDate = DateTime.Today; return Task.CompletedTask; });
-        ActivateLicenseCommand = new RelayCommand(EnterLicenseKeyAsync);
+        GoTodayCommand = new RelayCommand(ResetDay);
+        ActivateLicenseCommand = new RelayCommand(EnsurePortableActivationAsync);
         UpgradeCommand = new RelayCommand(() =>
         {
             AppLauncher.OpenUrl(LemonSqueezyLicenseClient.Default.BuildCheckoutUrl());
         });
-        CheckForUpdatesCommand = new RelayCommand(() => CheckForUpdatesAsync(userInitiated: true), () => !IsUpdateBusy);
-        OpenUpdateDownloadCommand = new RelayCommand(OpenUpdateDownloadAsync, () => !IsUpdateBusy);
+        CheckForUpdatesCommand = new RelayCommand(() => RunCheckUpdatesAsync(userInitiated: true), () => !IsUpdateBusy);
+        OpenUpdateDownloadCommand = new RelayCommand(RunDownloadLatestUpdateAsync, () => !IsUpdateBusy);
 
         // Pruning runs in the background; a faulted prune is only reported as non-fatal, so
         // startup never waits on it or fails because of it.
@@ -177,7 +179,7 @@ public abstract partial class MainViewModelBase<TSessionItem> : BaseViewModel, I
 
         // This command is created after Initialize because its can-execute check depends on the
         // pending installer state set there.
-        RestartToInstallCommand = new RelayCommand(RestartToInstallAsync, () => !IsUpdateBusy && CanLaunchPendingInstaller());
+        RestartToInstallCommand = new RelayCommand(() => RequestUpdateInstallExit(), () => !IsUpdateBusy && HasPendingInstaller);
 
         // Both timers are created and started last, after every field their callbacks read has
         // been assigned.
@@ -195,14 +197,15 @@ public abstract partial class MainViewModelBase<TSessionItem> : BaseViewModel, I
     protected void StartInitialBackgroundWork()
     {
         _ = SafeRefreshAsync();
-        _ = CheckForUpdatesAsync(userInitiated: false);
-        _ = EnsureValidatedAsync();
+        _ = RunCheckUpdatesAsync(userInitiated: false);
+        _ = ValidateTierAsync();
     }
 
     /// <summary>
     /// Controls-enabled depends on loading, so it is re-notified with it.
     /// </summary>
     public bool IsLoading { get => _isLoading; protected set { Set(ref _isLoading, value); Notify(nameof(IsControlsEnabled)); } }
+    public bool IsControlsEnabled => !IsLoading;
     public string StatusText { get => _statusText; set => Set(ref _statusText, value); }
     public bool AutoScrollEnabled { get => _autoScrollEnabled; set => Set(ref _autoScrollEnabled, value); }
     public bool AutoUpdateEnabled
@@ -224,14 +227,44 @@ public abstract partial class MainViewModelBase<TSessionItem> : BaseViewModel, I
         get => _updateChannel;
         set
         {
-            if (string.Equals(_updateChannel, UpdateChannels.Beta))
+            if (string.Equals(_updateChannel, value))
             {
                 return;
             }
 
-            Set(ref _updateChannel, UpdateChannels.Beta);
-            Storage.SetUpdateChannel(UpdateChannels.Beta);
+            Set(ref _updateChannel, value);
+            Storage.SetUpdateChannel(value);
         }
+    }
+
+    /// <summary>
+    /// A platform may refuse background downloads, e.g. on battery or a metered network.
+    /// </summary>
+    protected virtual bool CanDownloadInBackground() => true;
+
+    /// <summary>
+    /// Stops the refresh and update-check timers, so no new refresh starts while draining.
+    /// </summary>
+    protected virtual void OnDrainStopProducers()
+    {
+        _refreshTimer.Dispose();
+        _updateCheckTimer.Dispose();
+    }
+
+    private void RaisePaidStateChanged()
+    {
+        Notify(nameof(IsPaid), nameof(ShowUpgradeBanner), nameof(LicenseStatusText), nameof(SessionCountText));
+        RaiseCommands(PreviousDayCommand, NextDayCommand, ExportCsvCommand);
+    }
+
+    public void Dispose()
+    {
+        // Calling Dispose again would dispose the timers twice, so the flag makes later calls do nothing.
+        if (_disposed) return;
+        _disposed = true;
+        _refreshTimer.Dispose();
+        _updateCheckTimer.Dispose();
+        Capture.Stop();
     }
 
     public string CurrentVersionText => AppVersionProvider.GetAppVersion(this.GetType().Assembly);
@@ -304,7 +337,7 @@ public abstract partial class MainViewModelBase<TSessionItem> : BaseViewModel, I
             if (UpdateFlowState == UpdateFlowState.Downloading) return "Downloading...";
             if (HasPendingInstaller) return "Restart to Install";
             var response = UpdateCoordinator.LastUpdateResult;
-            if (response?.Availability == UpdateCheckAvailability.UpdateAvailable) return "Download Update";
+            if (response?.Availability == UpdateAvailability.Available) return "Download Update";
             if (response != null) return "Check for Updates";
             return "Check for Updates";
         }
@@ -323,7 +356,7 @@ public abstract partial class MainViewModelBase<TSessionItem> : BaseViewModel, I
             }
 
             var response = UpdateCoordinator.LastUpdateResult;
-            return response?.Availability == UpdateCheckAvailability.UpdateAvailable
+            return response?.Availability == UpdateAvailability.Available
                 ? OpenUpdateDownloadCommand
                 : CheckForUpdatesCommand;
         }
