@@ -66,21 +66,6 @@ public class RuleTests
         public override DateTimeOffset GetUtcNow() => Now;
     }
 
-    sealed class Store : ILicenseStore
-    {
-        public StoredLicense? Value;
-        public bool Down;
-        public LicenseReadResult Read() => Down ? LicenseReadResult.NotAvailable
-            : Value is null ? LicenseReadResult.NotFound : LicenseReadResult.OfValue(Value);
-        public LicenseStoreWriteOutcome Write(StoredLicense license)
-        {
-            if (Down) return LicenseStoreWriteOutcome.Unavailable;
-            Value = license;
-            return LicenseStoreWriteOutcome.Written;
-        }
-        public void Clear() => Value = null;
-    }
-
     sealed class Lemon : ILemonSqueezyLicenseClient
     {
         public ValidationOutcome Outcome;
@@ -96,10 +81,10 @@ public class RuleTests
             throw new HttpRequestException("offline");
     }
 
-    static (CoreTierService, Store, Lemon, Clock) Tier(double validatedHoursAgo, ValidationOutcome outcome)
+    static (CoreTierService, MemoryLicenseStore, Lemon, Clock) Tier(double validatedHoursAgo, ValidationOutcome outcome)
     {
         var clock = new Clock(T0);
-        var store = new Store { Value = new() { Key = "k", InstanceId = "i", LastValidatedUtc = T0.AddHours(-validatedHoursAgo) } };
+        var store = new MemoryLicenseStore(new() { Key = "k", InstanceId = "i", LastValidatedUtc = T0.AddHours(-validatedHoursAgo) });
         var lemon = new Lemon { Outcome = outcome };
         return (new CoreTierService(store, lemon, "test-machine", clock), store, lemon, clock);
     }
@@ -122,30 +107,30 @@ public class RuleTests
     {
         var (tier, store, lemon, clock) = Tier(25, ValidationOutcome.Valid);
         Assert.Equal(ValidationResult.Valid, await tier.EnsureValidatedAsync());
-        Assert.Equal((1, T0), (lemon.Validations, store.Value!.LastValidatedUtc));
+        Assert.Equal((1, T0), (lemon.Validations, store.License!.LastValidatedUtc));
         clock.Now = T0.AddHours(23);
         Assert.Equal(ValidationResult.Valid, await tier.EnsureValidatedAsync());
         Assert.Equal(1, lemon.Validations);
 
         (tier, store, _, _) = Tier(25, ValidationOutcome.Invalid);
         Assert.Equal(ValidationResult.Invalid, await tier.EnsureValidatedAsync());
-        Assert.Null(store.Value);
+        Assert.Null(store.License);
         Assert.False(tier.IsPaid);
     }
 
     [Fact]
     public async Task CoreTier_ActivationNeedsTheStoreAndDeactivateAlwaysClears()
     {
-        var store = new Store { Down = true };
+        var store = new MemoryLicenseStore { Down = true };
         var tier = new CoreTierService(store, new Lemon(), "test-machine", new Clock(T0));
         Assert.Equal(ActivationResult.StoreUnavailable, await tier.ActivateAsync("key"));
         Assert.False(tier.IsPaid);
         store.Down = false;
         Assert.Equal(ActivationResult.Success, await tier.ActivateAsync(" key "));
-        Assert.Equal("key", store.Value!.Key);
+        Assert.Equal("key", store.License!.Key);
         Assert.True(tier.IsPaid);
         await tier.DeactivateAsync();
-        Assert.Null(store.Value);
+        Assert.Null(store.License);
         Assert.False(tier.IsPaid);
     }
 
@@ -314,15 +299,6 @@ public class RuleTests
         Assert.Equal((null, null), (storage.GetPendingUpdateInstallerPath(), storage.GetPendingUpdateInstallerSha256()));
     }
 
-    sealed class Desk : ICaptureForegroundProvider, ICaptureBrowserInspector
-    {
-        public CaptureForegroundInfo? Window;
-        public CaptureBrowserScanResult? Result;
-        public bool Throw;
-        public CaptureForegroundInfo? GetForeground() => Throw ? throw new InvalidOperationException("no desktop") : Window;
-        public CaptureBrowserScanResult? Scan(CaptureForegroundInfo foreground) => Result;
-    }
-
     /// <summary>Counts finished ticks (the tick scope is disposed last) and records scans and failures.</summary>
     sealed class Diag : ICaptureDiagnostics, IDisposable
     {
@@ -352,7 +328,7 @@ public class RuleTests
     {
         var saved = new ConcurrentQueue<ActivityEvent>();
         var errors = new ConcurrentQueue<Exception>();
-        var desk = new Desk { Window = new("chrome", "GitHub", false), Result = new(true, "https://github.com/x", "a|b", "120") };
+        var desk = new TestDesktop { Foreground = new("chrome", "GitHub", false), ScanResult = new(true, "https://github.com/x", "a|b", "120") };
         var diag = new Diag();
         var capture = new CoreCaptureService(e => { saved.Enqueue(e); return Task.CompletedTask; }, _ => { }, errors.Enqueue, desk, desk, diag);
         // Each Start runs its first tick at once.
@@ -366,15 +342,15 @@ public class RuleTests
 
         await Tick(1);
         Assert.Equal("1 chrome https://github.com/x a|b", Last());
-        desk.Result = new(false, "https://partial", null, "120");
+        desk.ScanResult = new(false, "https://partial", null, "120");
         await Tick(2);
         Assert.Equal("2 chrome https://github.com/x a|b", Last());
         Assert.Equal("scan https://github.com/x True", diag.Log.Last());
-        desk.Window = new("chrome", "Other", false);
+        desk.Foreground = new("chrome", "Other", false);
         await Tick(3);
         Assert.Equal("3 chrome  ", Last());
         Assert.Equal("scan https://partial False", diag.Log.Last());
-        desk.Window = null;
+        desk.Foreground = null;
         await Tick(4);
         Assert.Equal("3 chrome  ", Last());
 
@@ -385,7 +361,7 @@ public class RuleTests
         Assert.Equal("no desktop", Assert.Single(errors).Message);
         Assert.Equal("fail no desktop", diag.Log.Last());
         desk.Throw = false;
-        desk.Window = new("code", "main.cs", false);
+        desk.Foreground = new("code", "main.cs", false);
         await Tick(6);
         Assert.Equal("4 code  ", Last());
     }

@@ -80,16 +80,28 @@ public sealed class TestDesktop : ICaptureForegroundProvider, ICaptureBrowserIns
 {
     public CaptureForegroundInfo? Foreground { get; set; }
     public CaptureBrowserScanResult? ScanResult { get; set; }
-    public CaptureForegroundInfo? GetForeground() => Foreground;
+    public bool Throw { get; set; }
+    public CaptureForegroundInfo? GetForeground() => Throw ? throw new InvalidOperationException("no desktop") : Foreground;
     public CaptureBrowserScanResult? Scan(CaptureForegroundInfo foreground) => ScanResult;
 }
 
-public sealed class MemoryLicenseStore(StoredLicense? license) : ILicenseStore
+/// <summary>
+/// A licence store in memory; while Down, it reads and writes as Unavailable.
+/// </summary>
+public sealed class MemoryLicenseStore(StoredLicense? license = null) : ILicenseStore
 {
     public StoredLicense? License { get; private set; } = license;
-    public LicenseReadResult Read() => License is null ? LicenseReadResult.NotFound : LicenseReadResult.OfValue(License);
-    public LicenseStoreWriteOutcome Write(StoredLicense license) { License = license; return LicenseStoreWriteOutcome.Written; }
+    public bool Down { get; set; }
+    public LicenseReadResult Read() => Down ? LicenseReadResult.NotAvailable
+        : License is null ? LicenseReadResult.NotFound : LicenseReadResult.OfValue(License);
     public void Clear() => License = null;
+
+    public LicenseStoreWriteOutcome Write(StoredLicense license)
+    {
+        if (Down) return LicenseStoreWriteOutcome.Unavailable;
+        License = license;
+        return LicenseStoreWriteOutcome.Written;
+    }
 }
 
 /// <summary>
