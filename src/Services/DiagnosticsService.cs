@@ -202,7 +202,7 @@ public static class DiagnosticsService
         parts[0] = "=== QualeNia Support Diagnostics ===";
         parts[1] = $"Local Time: {DateTime.UtcNow:yyyy-MM-dd HH:mm:ss UTC}";
         parts[2] = "Version: " + version;
-        parts[3] = $"OS: {Environment.Version}";
+        parts[3] = $"OS: {Environment.OSVersion}";
         parts[4] = "Latest Log File: " + (_tryGetLatestLogFilePath() ?? "(latest log file)");
         parts[5] = stats;
         // The empty last part makes the joined header end with a newline, so the log tail starts

@@ -35,27 +35,34 @@ public static class InstallShutdownOrchestrator
     {
         try
         {
-            // If drainAsync throws synchronously, the catch skips the launch and the finally still
-            // shuts down.
-            var drainTask = drainAsync();
-            var winner = await Task.WhenAny(drainTask, Task.Delay(drainTimeout)).ConfigureAwait(false);
-            // On timeout the drain task is left running and not awaited, so any later fault from
-            // it is never observed here.
-            if (winner != drainTask)
+            try
             {
-                logError($"Install drain exceeded {drainTimeout.TotalSeconds:0.#}s timeout; launching installer with possibly partial drain.", null);
+                // If drainAsync throws synchronously, the inner catch logs it and the launch still
+                // runs.
+                var drainTask = drainAsync();
+                var winner = await Task.WhenAny(drainTask, Task.Delay(drainTimeout)).ConfigureAwait(false);
+                // On timeout the drain task is left running and not awaited, so any later fault from
+                // it is never observed here.
+                if (winner != drainTask)
+                {
+                    logError($"Install drain exceeded {drainTimeout.TotalSeconds:0.#}s timeout; launching installer with possibly partial drain.", null);
+                }
+                else
+                {
+                    // Awaiting the completed task rethrows its fault into the inner catch, after
+                    // which launch runs.
+                    await drainTask.ConfigureAwait(false);
+                }
             }
-            else
+            catch (Exception ex)
             {
-                // Awaiting the completed task rethrows its fault, which jumps to the catch before
-                // launch runs.
-                await drainTask.ConfigureAwait(false);
+                logError("Install drain threw; launching installer anyway.", ex);
             }
             launch();
         }
         catch (Exception ex)
         {
-            logError("Install drain threw; launching installer anyway.", ex);
+            logError("Installer launch threw.", ex);
         }
         finally
         {

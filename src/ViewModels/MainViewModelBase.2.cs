@@ -56,7 +56,7 @@ public abstract partial class MainViewModelBase<TSessionItem>
     /// <summary>
     /// The session count is shown only to paid users.
     /// </summary>
-    public string SessionCountText     => Tier.IsPaid ? $"{Sessions.Count} sessions" : string.Empty;
+    public string SessionCountText     => Tier.IsPaid ? $"{_totalSessionCount} sessions" : string.Empty;
 
     public string LicenseStatusText
     {
@@ -113,6 +113,7 @@ public abstract partial class MainViewModelBase<TSessionItem>
 
             // Stats are computed from the loaded sessions before the bound collection is rebuilt.
             RecalculateStats(sessions);
+            _totalSessionCount = totalCount;
             Sessions.Clear();
             foreach (TimelineSession s in sessions)
             {

@@ -34,6 +34,7 @@ public abstract partial class MainViewModelBase<TSessionItem> : BaseViewModel, I
     private TimeSpan _categorizedTime;
     private TimeSpan _uncategorizedTime;
     private string _topApps;
+    private int _totalSessionCount;
 
     public ObservableCollection<TSessionItem> Sessions { get; } = new();
 

@@ -142,7 +142,8 @@ public class JobTests
         using var vm = TestHost.NewViewModel(paid: false);
         vm.AutoUpdateEnabled = false;
 
-        server.Handle = (_, _) => Latest(vm.CurrentVersionText, "0.0.0");
+        // The stored channel (stable by default) is the one asked for.
+        server.Handle = (path, _) => path == "/linux/stable/latest.json" ? Latest(vm.CurrentVersionText, "0.0.0") : (404, []);
         await vm.CheckForUpdatesCommand.RunAsync();
         Assert.Equal(UpdateCoordinator.Messages.NoUpdatesFound, vm.StatusText);
         Assert.Equal("Check for Updates", vm.UpdateActionLabel);
