@@ -217,7 +217,7 @@ public sealed class UpdateCoordinator
             };
         }
 
-        UpdateStatusText = $"Required update v{result.Response.MinSupportedVersion}+.";
+        UpdateStatusText = $"Downloaded required update v{result.Response.LatestVersion}.";
         return new UpdateCoordinatorAction
         {
             LastCheckChanged = true,
