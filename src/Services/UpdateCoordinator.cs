@@ -217,7 +217,7 @@ public sealed class UpdateCoordinator
             };
         }
 
-        UpdateStatusText = $"Downloaded required update v{result.Response.LatestVersion}.";
+        UpdateStatusText = $"Downloaded required update v{result.Response.LatestVersion}.{Messages.UpdateDownloadedWillInstallOnExit}";
         return new UpdateCoordinatorAction
         {
             LastCheckChanged = true,
